@@ -121,7 +121,7 @@ public static class WdfPatcher
     /// 条目级差分计划(内容驱动 · emap + 本机条目 SHA)。
     /// </summary>
     public static async Task<EntrySyncPlan?> BuildPlanAsync(
-        string baseUrl, FileEntry f, string gameDir, CancellationToken ct,
+        string baseUrl, ManifestFileValidationItem f, string gameDir, CancellationToken ct,
         UpdateUrlPolicy? policy = null, Uri? originUri = null)
     {
         // A WDF entry is recognised by having emap data; a plain file has neither field and gets
@@ -181,7 +181,7 @@ public static class WdfPatcher
     /// Rebuild relies on these rules: strictly ascending unique hashes, sizes within int range,
     /// valid content SHAs, one length per content SHA, and an index offset within UInt32.
     /// </summary>
-    public static void ValidateEmapContract(Emap emap, FileEntry targetEntry)
+    public static void ValidateEmapContract(Emap emap, ManifestFileValidationItem targetEntry)
     {
         if (emap.Entries == null) throw new InvalidOperationException("emap.entries 缺失");
         // A negative count, or one that differs from the entry list, would make the header count
@@ -235,7 +235,7 @@ public static class WdfPatcher
     /// 条目级差分应用：按需下载变更 blob → 复用未变条目 → 临时重建 → staged sha 校验 → 原子换入。
     /// </summary>
     public static async Task ApplyAsync(
-        string baseUrl, FileEntry f, EntrySyncPlan plan, string gameDir,
+        string baseUrl, ManifestFileValidationItem f, EntrySyncPlan plan, string gameDir,
         IProgress<long>? bytesProgress, CancellationToken ct,
         UpdateUrlPolicy? policy = null, Uri? originUri = null,
         string manifestSha256 = "", Action<string>? crashPoint = null)
@@ -267,7 +267,7 @@ public static class WdfPatcher
                 string blobTmp = ManifestSecurity.ResolveSafePath(gameDir, blobTmpRel + "/" + first.C.ToLowerInvariant() + ".bin", true);
                 // 复用已暂存 blob:大小 + sha256 双校验通过才跳过下载。
                 if (File.Exists(blobTmp) && new FileInfo(blobTmp).Length == first.S &&
-                    string.Equals(UpdateService.ComputeSha256(blobTmp), grp.Key, StringComparison.OrdinalIgnoreCase))
+                    string.Equals(ManifestSecurity.ComputeFileSha256Hex(blobTmp), grp.Key, StringComparison.OrdinalIgnoreCase))
                 {
                     // Progress is counted per referencing entry so the running total can reach
                     // DownloadBytes.
@@ -546,7 +546,7 @@ public static class WdfPatcher
             var plan = new EntrySyncPlan { Emap = emap, NeedBlobs = new List<EmapEntry> { new EmapEntry { H = changedHash, C = newSha, S = newPayload.Length } }, DownloadBytes = newPayload.Length, LocalShas = localShas };
             string rebuiltSha = Rebuild(canonWdf, plan, tmpDir, cWdf);
             // Rebuild's streamed hash is compared with a fresh read of the file on disk.
-            if (!string.Equals(rebuiltSha, UpdateService.ComputeSha256(cWdf), StringComparison.OrdinalIgnoreCase)) return false;
+            if (!string.Equals(rebuiltSha, ManifestSecurity.ComputeFileSha256Hex(cWdf), StringComparison.OrdinalIgnoreCase)) return false;
 
             // 5. 解析重建结果 · 条目数不变 · 变更条目正确 · 未变条目与本机一致
             using var built = new PfdwLocal(cWdf);
@@ -595,7 +595,7 @@ public static class WdfPatcher
 
             var plan = new EntrySyncPlan { Emap = emap, NeedBlobs = new List<EmapEntry>(), DownloadBytes = 0, LocalShas = sha };
             string built = Rebuild(canonWdf, plan, tmpDir, outWdf);
-            if (!string.Equals(built, UpdateService.ComputeSha256(outWdf), StringComparison.OrdinalIgnoreCase)) return false;
+            if (!string.Equals(built, ManifestSecurity.ComputeFileSha256Hex(outWdf), StringComparison.OrdinalIgnoreCase)) return false;
 
             // Dropping one entry removes its bytes plus one 16-byte index record; this holds only
             // when the source has no gaps or duplicate records.
