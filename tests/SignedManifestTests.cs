@@ -72,6 +72,14 @@ public sealed class SignedManifestTests : IDisposable
         await Assert.ThrowsAsync<UpdateSecurityException>(() => Fetch(max: fault == "manifest over the limit" ? Manifest.Length - 1 : 1024));
     }
 
+    [Fact]
+    public async Task Body_over_the_limit_is_refused_without_a_content_length()
+    {
+        var content = new ByteArrayContent(new byte[66]);
+        content.Headers.ContentLength = null;
+        await Assert.ThrowsAsync<UpdateSecurityException>(() => ManifestSecurity.ReadBoundedBytesAsync(content, 65, default));
+    }
+
     [Theory]
     [InlineData(KeyHex, "",
         "e5564300c360ac729086e2cc806e828a84877f1eb8e5d974d873e065224901555fb8821590a33bacc61e39701cf9b46bd25bf5f0595bbe24655141438e7a100b")]
