@@ -24,16 +24,15 @@ public sealed class AtomicFileSwapperTests : IDisposable
     private void Commit(string op, Action<string>? crashPoint = null, long size = 11, string? sha = null)
     {
         if (op == "Delete") AtomicFileSwapper.CommitFileDelete(_dir.Path, "bin/game.dll", crashPoint: crashPoint);
-        else AtomicFileSwapper.CommitFileReplace(_dir.Path, "bin/game.dll", Stage(), size, sha ?? TempDir.Sha(New), crashPoint: crashPoint);
+        else AtomicFileSwapper.CommitFileReplace(_dir.Path, "bin/game.dll", Stage(), size, sha ?? ManifestSecurity.ComputeSha256Hex(New), crashPoint: crashPoint);
     }
 
     private string? Target() => File.Exists(_dir.File("bin/game.dll")) ? File.ReadAllText(_dir.File("bin/game.dll")) : null;
 
-    private AtomicFileSwapperTests WithOriginal()
+    private void WithOriginal()
     {
         Directory.CreateDirectory(_dir.File("bin"));
         File.WriteAllText(_dir.File("bin/game.dll"), "old");
-        return this;
     }
 
     [Fact]
@@ -96,7 +95,7 @@ public sealed class AtomicFileSwapperTests : IDisposable
         WithOriginal();
         ManifestSecurity.RecordAccepted(_dir.Path, "game", 2, "1.0", new string('a', 64));
 
-        Assert.Throws<UpdateSecurityException>(() => AtomicFileSwapper.CommitFileReplace(_dir.Path, "bin/game.dll", Stage(), 11, TempDir.Sha(New), "game", new string('b', 64)));
+        Assert.Throws<UpdateSecurityException>(() => AtomicFileSwapper.CommitFileReplace(_dir.Path, "bin/game.dll", Stage(), 11, ManifestSecurity.ComputeSha256Hex(New), "game", new string('b', 64)));
         Assert.Throws<UpdateSecurityException>(() => AtomicFileSwapper.WriteMetadataAtomically(_dir.Path, "x.json", [1], "game", new string('b', 64)));
         Assert.Equal("old", Target());
     }

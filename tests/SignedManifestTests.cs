@@ -33,7 +33,7 @@ public sealed class SignedManifestTests : IDisposable
 
         Assert.Equal(Manifest, payload.RawBytes);
         Assert.Equal(Manifest[3..], payload.JsonBytesWithoutBom);
-        Assert.Equal(TempDir.Sha(Manifest), payload.RawSha256Hex);
+        Assert.Equal(ManifestSecurity.ComputeSha256Hex(Manifest), payload.RawSha256Hex);
         Assert.Equal(_server.BaseUrl + "r/manifest.json", payload.FinalManifestUri.AbsoluteUri);
         Assert.Equal(Manifest[3..], ManifestSecurity.StripSingleUtf8Bom(Manifest[3..]));
     }

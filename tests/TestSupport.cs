@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
-using Lordemex.UpdateSecurity;
 
 namespace Tests;
 
@@ -56,6 +55,4 @@ public sealed class TempDir : IDisposable
     public string Path { get; } = Directory.CreateTempSubdirectory("lx_").FullName;
     public string File(string rel) => System.IO.Path.Combine(Path, rel);
     public void Dispose() { try { Directory.Delete(Path, true); } catch { } }
-
-    public static string Sha(byte[] data) => ManifestSecurity.ComputeSha256Hex(data);
 }

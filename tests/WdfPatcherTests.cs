@@ -19,7 +19,7 @@ public sealed class WdfPatcherTests : IDisposable
 
     private static byte[] B(string s) => Encoding.UTF8.GetBytes(s);
 
-    internal static byte[] Pfdw(params (uint H, byte[] Data)[] entries)
+    private static byte[] Pfdw(params (uint H, byte[] Data)[] entries)
     {
         using var ms = new MemoryStream();
         using var w = new BinaryWriter(ms);
@@ -39,20 +39,20 @@ public sealed class WdfPatcherTests : IDisposable
 
     private static Emap EmapOf((uint H, byte[] Data)[] entries) => new()
     {
-        Count = entries.Length, Wdf = "a.wdf", Sha256 = TempDir.Sha(Pfdw(entries)),
-        Entries = entries.Select(e => new EmapEntry { H = e.H, S = e.Data.Length, C = TempDir.Sha(e.Data) }).ToList(),
+        Count = entries.Length, Wdf = "a.wdf", Sha256 = ManifestSecurity.ComputeSha256Hex(Pfdw(entries)),
+        Entries = entries.Select(e => new EmapEntry { H = e.H, S = e.Data.Length, C = ManifestSecurity.ComputeSha256Hex(e.Data) }).ToList(),
     };
 
     /// <summary>Writes the local archive and serves the target's emap and changed blobs.</summary>
-    private ManifestFileValidationItem Setup(Emap? emap = null)
+    private ManifestFileValidationItem Setup()
     {
         Directory.CreateDirectory(_dir.File("data"));
         File.WriteAllBytes(_dir.File("data/a.wdf"), Pfdw(Local));
         byte[] target = Pfdw(Target);
-        byte[] emapBytes = JsonSerializer.SerializeToUtf8Bytes(emap ?? EmapOf(Target));
+        byte[] emapBytes = JsonSerializer.SerializeToUtf8Bytes(EmapOf(Target));
         _server.Serve("/" + EmapRel, emapBytes);
-        foreach (var (_, data) in Target) _server.Serve($"/wdf_entries/blobs/{TempDir.Sha(data)}.bin", data);
-        return new ManifestFileValidationItem("data/a.wdf", TempDir.Sha(target), target.Length, EmapRel, TempDir.Sha(emapBytes));
+        foreach (var (_, data) in Target) _server.Serve($"/wdf_entries/blobs/{ManifestSecurity.ComputeSha256Hex(data)}.bin", data);
+        return new ManifestFileValidationItem("data/a.wdf", ManifestSecurity.ComputeSha256Hex(target), target.Length, EmapRel, ManifestSecurity.ComputeSha256Hex(emapBytes));
     }
 
     private sealed class Sum : IProgress<long>
@@ -74,9 +74,9 @@ public sealed class WdfPatcherTests : IDisposable
 
         Assert.Equal(Pfdw(Target), File.ReadAllBytes(_dir.File("data/a.wdf")));
         Assert.Equal(plan.DownloadBytes, progress.Total);
-        Assert.Equal(1, _server.HitCount($"/wdf_entries/blobs/{TempDir.Sha(B("shared"))}.bin"));
-        Assert.Equal(1, _server.HitCount($"/wdf_entries/blobs/{TempDir.Sha(B("brand new"))}.bin"));
-        Assert.Equal(0, _server.HitCount($"/wdf_entries/blobs/{TempDir.Sha(B("aaa"))}.bin"));
+        Assert.Equal(1, _server.HitCount($"/wdf_entries/blobs/{ManifestSecurity.ComputeSha256Hex(B("shared"))}.bin"));
+        Assert.Equal(1, _server.HitCount($"/wdf_entries/blobs/{ManifestSecurity.ComputeSha256Hex(B("brand new"))}.bin"));
+        Assert.Equal(0, _server.HitCount($"/wdf_entries/blobs/{ManifestSecurity.ComputeSha256Hex(B("aaa"))}.bin"));
         Assert.Empty(Directory.GetFiles(_dir.Path, "*.mxy_stage", SearchOption.AllDirectories));
 
         // The entry cache written after the swap makes the next plan empty; dropping it forces a rescan.
@@ -91,7 +91,7 @@ public sealed class WdfPatcherTests : IDisposable
     public async Task Tampered_blob_leaves_the_live_archive_unchanged()
     {
         var f = Setup();
-        _server.Serve($"/wdf_entries/blobs/{TempDir.Sha(B("brand new"))}.bin", B("brand NEW"));
+        _server.Serve($"/wdf_entries/blobs/{ManifestSecurity.ComputeSha256Hex(B("brand new"))}.bin", B("brand NEW"));
         var plan = await WdfPatcher.BuildPlanAsync(_server.BaseUrl, f, _dir.Path, default, _policy);
 
         await Assert.ThrowsAsync<UpdateSecurityException>(() => WdfPatcher.ApplyAsync(_server.BaseUrl, f, plan!, _dir.Path, null, default, _policy));
@@ -119,7 +119,7 @@ public sealed class WdfPatcherTests : IDisposable
     {
         var emap = EmapOf(Target);
         byte[] target = Pfdw(Target);
-        var f = new ManifestFileValidationItem("a.wdf", TempDir.Sha(target), target.Length, EmapRel, new string('0', 64));
+        var f = new ManifestFileValidationItem("a.wdf", ManifestSecurity.ComputeSha256Hex(target), target.Length, EmapRel, new string('0', 64));
         WdfPatcher.ValidateEmapContract(emap, f);
         switch (fault)
         {
