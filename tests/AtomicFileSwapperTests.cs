@@ -71,6 +71,7 @@ public sealed class AtomicFileSwapperTests : IDisposable
         string at = point == "lost target" ? "AfterFileOpBeforeCommitted" : point;
         Assert.Throws<Crash>(() => Commit(op, p => { if (p == at) throw new Crash(); }));
         if (point == "lost target") File.Delete(_dir.File("bin/game.dll"));
+        Assert.All(Leftovers(), p => Assert.True(ManifestSecurity.IsReservedUpdaterPath(p), p));
 
         Assert.Equal(outcome, AtomicFileSwapper.RecoverPendingTransaction(_dir.Path));
         Assert.Equal(content, Target());

@@ -10,7 +10,7 @@ namespace Lordemex.UpdateSecurity;
 
 /// <summary>
 /// 原子替换工具：暂存文件（须位于同一安装根目录下）经长度/哈希校验后，用 File.Replace 或 File.Move 原子交换；
-/// 被替换或删除的目标会移到同目录的 .brinobex_bak 备份位置（用于崩溃恢复）。
+/// 被替换或删除的目标会移到同目录的 .mxy_bak 备份位置（用于崩溃恢复）。
 /// </summary>
 public static class AtomicFileSwapper
 {
@@ -167,7 +167,7 @@ public static class AtomicFileSwapper
     }
 
     /// <summary>
-    /// 原子替换（或新增）目标文件，并把被替换的旧文件写入 <c>.brinobex_bak</c> 备份路径以便崩溃恢复。
+    /// 原子替换（或新增）目标文件，并把被替换的旧文件写入 <c>.mxy_bak</c> 备份路径以便崩溃恢复。
     /// </summary>
     /// <param name="rootDir">应用安装目录（绝对）。</param>
     /// <param name="targetRelPath">相对 <paramref name="rootDir"/> 的目标路径。</param>
@@ -226,10 +226,10 @@ public static class AtomicFileSwapper
         }
 
         // 16 hex characters of a GUID give a per-transaction suffix, e.g.
-        // "game.dll.1a2b3c4d5e6f7a8b.brinobex_bak".
+        // "game.dll.1a2b3c4d5e6f7a8b.mxy_bak".
         var txId = Guid.NewGuid().ToString("N")[..16];
         var stageRel = Path.GetRelativePath(rootNormFull, stage).Replace('\\', '/');
-        var backup = target + "." + txId + ".brinobex_bak";
+        var backup = target + "." + txId + ".mxy_bak";
         var backupRel = Path.GetRelativePath(rootNormFull, backup).Replace('\\', '/');
         ManifestSecurity.EnsureNotReparsePoint(backup);
 
@@ -316,7 +316,7 @@ public static class AtomicFileSwapper
         }
 
         var txId = Guid.NewGuid().ToString("N")[..16];
-        var backup = target + "." + txId + ".brinobex_bak";
+        var backup = target + "." + txId + ".mxy_bak";
         var backupRel = Path.GetRelativePath(rootNormFull, backup).Replace('\\', '/');
         ManifestSecurity.EnsureNotReparsePoint(backup);
 
