@@ -141,7 +141,7 @@ public static class WdfPatcher
 
         // The emap is capped at 32 MiB and hashed against the manifest before parsing, so
         // unverified JSON is never deserialized.
-        byte[] emapBytes = await UpdateService.HttpGetBytesAsync(UpdateUrlPolicy.BuildSafeFileUri(baseUrl, f.EmapPath!, effectivePolicy, originUri).AbsoluteUri, ct, effectivePolicy, originUri, maxBytes: 32L * 1024 * 1024).ConfigureAwait(false);
+        byte[] emapBytes = await UpdateService.HttpGetBytesAsync(UpdateUrlPolicy.BuildSafeFileUri(baseUrl, f.EmapPath!, effectivePolicy, originUri).AbsoluteUri, ct, effectivePolicy, originUri, maxBytes: ManifestSecurity.DefaultMaxEmapBytes).ConfigureAwait(false);
         if (!string.Equals(Sha256Hex(emapBytes), f.EmapSha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("emap sha 不符 · " + f.EmapPath);
         Emap emap = JsonSerializer.Deserialize<Emap>(emapBytes) ?? throw new InvalidOperationException("emap 解析为 null");
@@ -220,7 +220,7 @@ public static class WdfPatcher
         }
         // e.g. two entries of 100 and 50 bytes give index offset 12+150=162 and total size
         // 162+2*16=194.
-        long indexOff = checked(12L + payloadBytes);
+        long indexOff = checked(HEADER_LEN + payloadBytes);
         if (indexOff > uint.MaxValue)
             throw new InvalidOperationException($"emap 重建索引偏移超出 UInt32 上限: {indexOff}");
         long rebuiltSize = checked(indexOff + 16L * emap.Count);
@@ -351,7 +351,7 @@ public static class WdfPatcher
             if (ent.S < 0 || ent.S > int.MaxValue) throw new InvalidOperationException($"重建条目大小非法: {ent.S}");
             checked { payloadBytes += ent.S; }
         }
-        long indexOff = checked(12 + payloadBytes); // 索引起始 = 12 + Σsz
+        long indexOff = checked(HEADER_LEN + payloadBytes); // 索引起始 = 12 + Σsz
         if (indexOff > uint.MaxValue) // 索引偏移须在 UInt32 内
             throw new InvalidOperationException($"重建索引偏移溢出 UInt32: {indexOff}");
 
@@ -393,7 +393,7 @@ public static class WdfPatcher
                 bw.Write(raw);
             }
             // 索引区:条目按 (h,off,sz,sz) 写 16 字节 · off 累加确定性
-            uint curOff = 12;
+            uint curOff = HEADER_LEN;
             foreach (var ent in srcIdx)
             {
                 bw.Write((uint)ent.H);

@@ -377,7 +377,7 @@ public static class AtomicFileSwapper
 
     private static TransactionRecoveryOutcome RecoverPendingTransactionUnlocked(string rootDir)
     {
-        var txPath = ManifestSecurity.ResolveSafePath(rootDir, ".update_tx.json", true);
+        var txPath = ManifestSecurity.ResolveSafePath(rootDir, ManifestSecurity.UpdateTxFileName, true);
         if (!File.Exists(txPath))
         {
             return TransactionRecoveryOutcome.None;
@@ -519,7 +519,7 @@ public static class AtomicFileSwapper
     private static void WriteTxUnlocked(string rootDir, UpdateTransactionRecord tx)
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(tx, UpdateSecurityJsonContext.Default.UpdateTransactionRecord);
-        WriteMetadataAtomicallyUnlocked(rootDir, ".update_tx.json", bytes);
+        WriteMetadataAtomicallyUnlocked(rootDir, ManifestSecurity.UpdateTxFileName, bytes);
     }
 
     /// <summary>
@@ -546,7 +546,7 @@ public static class AtomicFileSwapper
             }
         }
 
-        var txPath = ManifestSecurity.ResolveSafePath(rootDir, ".update_tx.json", true);
+        var txPath = ManifestSecurity.ResolveSafePath(rootDir, ManifestSecurity.UpdateTxFileName, true);
         DeleteTxFileOnly(txPath);
     }
 

@@ -65,10 +65,10 @@ public static class ManifestSecurity
             // body be told apart from a correct one. The first bad result retries once with
             // no-cache headers, so a stale cached manifest or signature pair can be refetched
             // before failing.
-            if (sigRaw.Length != 64)
+            if (sigRaw.Length != Ed25519Verifier.SignatureLength)
             {
                 if (attempt == 0) continue;
-                throw new UpdateSecurityException($"清单签名长度非法 (expected={64}, actual={sigRaw.Length}): {sigUri}");
+                throw new UpdateSecurityException($"清单签名长度非法 (expected={Ed25519Verifier.SignatureLength}, actual={sigRaw.Length}): {sigUri}");
             }
             // Verification runs over the raw bytes exactly as downloaded, BOM included; only after
             // it passes is a BOM stripped for parsing. The hash recorded for replay checks is also
