@@ -246,11 +246,11 @@ public static class WdfPatcher
         ValidateEmapContract(plan.Emap, f);
         string localPath = ManifestSecurity.ResolveSafePath(gameDir, f.Path);
         // 暂存目录名用小写路径的哈希 · 清单 path 可能混大小写 · 同项目同机须同名
-        string actSuffix = ManifestSecurity.ComputeSha256Hex(Encoding.UTF8.GetBytes(f.Path.ToLowerInvariant())).Substring(0, 16);
+        string pathSuffix = ManifestSecurity.ComputeSha256Hex(Encoding.UTF8.GetBytes(f.Path.ToLowerInvariant())).Substring(0, 16);
         // With a valid target SHA the stage folder stays stable across retries, so blobs already
         // staged can be reused; otherwise a GUID gives a fresh folder on every run.
         string hashSuffix = ManifestSecurity.IsValidSha256Hex(f.Sha256) ? f.Sha256.ToLowerInvariant() : Guid.NewGuid().ToString("N");
-        string blobTmpRel = CacheDirName + "/blobs_stage_" + actSuffix + "_" + hashSuffix;
+        string blobTmpRel = CacheDirName + "/blobs_stage_" + pathSuffix + "_" + hashSuffix;
         string blobTmpDir = ManifestSecurity.ResolveSafePath(gameDir, blobTmpRel, true);
         Directory.CreateDirectory(blobTmpDir);
         // 暂存 sidecar 放 gameDir 内且用 mxy_stage 后缀 · 避免依赖系统 %TEMP%(可能被策略禁写)。
@@ -525,7 +525,7 @@ public static class WdfPatcher
 
         string tmpDir = Path.Combine(Path.GetTempPath(), "wdfstc_" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(tmpDir);
-        string cWdf = Path.Combine(tmpDir, "out.wdf");
+        string outWdf = Path.Combine(tmpDir, "out.wdf");
         try
         {
             // 3. 写变更 blob(文件名 = 新内容 sha · Rebuild 按 emap.C.ToLowerInvariant() 匹配文件名)
@@ -538,18 +538,18 @@ public static class WdfPatcher
             var items = new List<EmapEntry>();
             foreach (uint h in idx.Keys.OrderBy(x => x))
             {
-                bool isVar = h == changedHash;
-                items.Add(new EmapEntry { H = h, C = isVar ? newSha : localShas[h], S = isVar ? newPayload.Length : idx[h].Length });
+                bool isChanged = h == changedHash;
+                items.Add(new EmapEntry { H = h, C = isChanged ? newSha : localShas[h], S = isChanged ? newPayload.Length : idx[h].Length });
             }
             var emap = new Emap { Wdf = "t", Sha256 = "", Count = items.Count, Entries = items };
 
             var plan = new EntrySyncPlan { Emap = emap, NeedBlobs = new List<EmapEntry> { new EmapEntry { H = changedHash, C = newSha, S = newPayload.Length } }, DownloadBytes = newPayload.Length, LocalShas = localShas };
-            string rebuiltSha = Rebuild(canonWdf, plan, tmpDir, cWdf);
+            string rebuiltSha = Rebuild(canonWdf, plan, tmpDir, outWdf);
             // Rebuild's streamed hash is compared with a fresh read of the file on disk.
-            if (!string.Equals(rebuiltSha, ManifestSecurity.ComputeFileSha256Hex(cWdf), StringComparison.OrdinalIgnoreCase)) return false;
+            if (!string.Equals(rebuiltSha, ManifestSecurity.ComputeFileSha256Hex(outWdf), StringComparison.OrdinalIgnoreCase)) return false;
 
             // 5. 解析重建结果 · 条目数不变 · 变更条目正确 · 未变条目与本机一致
-            using var built = new PfdwLocal(cWdf);
+            using var built = new PfdwLocal(outWdf);
             int cnt = 0; foreach (uint h in built.Hashes) cnt++;
             if (cnt != idx.Count) return false;
             var chgBytes = built.GetRaw(changedHash);
@@ -582,35 +582,35 @@ public static class WdfPatcher
         string outWdf = Path.Combine(tmpDir, "out.wdf");
         try
         {
-            var sha = new Dictionary<uint, string>();
-            foreach (var kv in idx) sha[kv.Key] = Sha256Hex(kv.Value);
+            var localShas = new Dictionary<uint, string>();
+            foreach (var kv in idx) localShas[kv.Key] = Sha256Hex(kv.Value);
 
             var items = new List<EmapEntry>();
             foreach (uint h in idx.Keys.OrderBy(x => x))
             {
                 if (h == droppedHash) continue;
-                items.Add(new EmapEntry { H = h, C = sha[h], S = idx[h].Length });
+                items.Add(new EmapEntry { H = h, C = localShas[h], S = idx[h].Length });
             }
             var emap = new Emap { Wdf = "t", Sha256 = "", Count = items.Count, Entries = items };
 
-            var plan = new EntrySyncPlan { Emap = emap, NeedBlobs = new List<EmapEntry>(), DownloadBytes = 0, LocalShas = sha };
-            string built = Rebuild(canonWdf, plan, tmpDir, outWdf);
-            if (!string.Equals(built, ManifestSecurity.ComputeFileSha256Hex(outWdf), StringComparison.OrdinalIgnoreCase)) return false;
+            var plan = new EntrySyncPlan { Emap = emap, NeedBlobs = new List<EmapEntry>(), DownloadBytes = 0, LocalShas = localShas };
+            string rebuiltSha = Rebuild(canonWdf, plan, tmpDir, outWdf);
+            if (!string.Equals(rebuiltSha, ManifestSecurity.ComputeFileSha256Hex(outWdf), StringComparison.OrdinalIgnoreCase)) return false;
 
             // Dropping one entry removes its bytes plus one 16-byte index record; this holds only
             // when the source has no gaps or duplicate records.
-            var origLen = new FileInfo(canonWdf).Length - idx[droppedHash].Length - 16;
-            if (new FileInfo(outWdf).Length != origLen) return false;
+            var expectedLen = new FileInfo(canonWdf).Length - idx[droppedHash].Length - 16;
+            if (new FileInfo(outWdf).Length != expectedLen) return false;
 
-            using var built2 = new PfdwLocal(outWdf);
-            int cnt = 0; foreach (uint h in built2.Hashes) cnt++;
+            using var built = new PfdwLocal(outWdf);
+            int cnt = 0; foreach (uint h in built.Hashes) cnt++;
             if (cnt != idx.Count - 1) return false;
-            if (built2.GetRaw(droppedHash) is not null) return false;
+            if (built.GetRaw(droppedHash) is not null) return false;
 
             foreach (var kv in idx)
             {
                 if (kv.Key == droppedHash) continue;
-                var got = built2.GetRaw(kv.Key);
+                var got = built.GetRaw(kv.Key);
                 if (got is null || !got.SequenceEqual(kv.Value)) return false;
             }
             return true;

@@ -248,10 +248,10 @@ public static class ManifestSecurity
             try { checked { computedTotalSize += item.Size; } }
             catch (OverflowException ex) { throw new UpdateSecurityException("清单文件总大小发生整数溢出。", ex); }
 
-            bool wdf1 = !string.IsNullOrEmpty(item.EmapPath);
-            bool wdf2 = !string.IsNullOrEmpty(item.EmapSha256);
-            if (wdf1 != wdf2) throw new UpdateSecurityException("清单 WDF 条目 emapPath 与 emapSha256 必须成对出现: " + item.Path);
-            if (wdf1)
+            bool hasEmapPath = !string.IsNullOrEmpty(item.EmapPath);
+            bool hasEmapSha256 = !string.IsNullOrEmpty(item.EmapSha256);
+            if (hasEmapPath != hasEmapSha256) throw new UpdateSecurityException("清单 WDF 条目 emapPath 与 emapSha256 必须成对出现: " + item.Path);
+            if (hasEmapPath)
             {
                 ValidateCanonicalRelativePath(item.EmapPath!);
                 if (!item.EmapPath!.StartsWith("wdf_entries/", StringComparison.OrdinalIgnoreCase)) throw new UpdateSecurityException("emapPath 必须位于 wdf_entries/ 下: " + item.EmapPath);
@@ -264,12 +264,12 @@ public static class ManifestSecurity
             string[] segments = item.Path.Split('/');
             if (segments.Length > 1)
             {
-                string dirProb = segments[0];
-                implicitDirPaths.Add(dirProb);
+                string ancestorDir = segments[0];
+                implicitDirPaths.Add(ancestorDir);
                 for (int s = 1; s < segments.Length - 1; s++)
                 {
-                    dirProb = dirProb + "/" + segments[s];
-                    implicitDirPaths.Add(dirProb);
+                    ancestorDir = ancestorDir + "/" + segments[s];
+                    implicitDirPaths.Add(ancestorDir);
                 }
             }
         }
