@@ -56,17 +56,17 @@ public static class WdfPatcher
                 uint indexOff = BitConverter.ToUInt32(header.Slice(8, 4));
                 // Computed in long so a huge count cannot wrap; e.g. count=200,000,000 gives 3.2e9
                 // bytes, which is rejected by the int.MaxValue test below.
-                long idxBytes = (long)count * 16L;
+                long idxBytes = count * 16L;
                 // The index must lie wholly inside the file and past the header, and must fit one
                 // byte array.
-                if (indexOff < HEADER_LEN || (long)indexOff + idxBytes > fileLen || idxBytes > int.MaxValue)
+                if (indexOff < HEADER_LEN || indexOff + idxBytes > fileLen || idxBytes > int.MaxValue)
                     throw new InvalidOperationException($"PFDW 索引区越界: count={count}, indexOff={indexOff}, fileLen={fileLen}");
                 fs.Seek(indexOff, SeekOrigin.Begin);
                 var idxBuf = new byte[(int)idxBytes];
                 ReadExactly(fs, idxBuf);
                 // Each 16-byte record is (hash, offset, size, size); the fourth field is not read
                 // here.
-                for (int i = 0; i < (int)count; i++)
+                for (int i = 0; i < count; i++)
                 {
                     int o = i * 16;
                     uint h = BitConverter.ToUInt32(idxBuf, o);

@@ -182,8 +182,7 @@ namespace Lordemex.UpdateSecurity
 
             if (requirePrimeSubgroup)
             {
-                ExtendedPoint l = new ExtendedPoint(pt.X, pt.Y, pt.Z, pt.T);
-                ExtendedPoint lP = ScalarMul(l, L);
+                ExtendedPoint lP = ScalarMul(pt, L);
                 if (!IsIdentity(lP))
                 {
                     return false;

@@ -71,7 +71,7 @@ public sealed class UpdateUrlPolicy
         // Redirects are handled by SendWithPolicyAsync so that each hop is validated; turning
         // auto-redirect on would skip that check. The limited pool lifetime makes DNS changes take
         // effect.
-        var client = new HttpClient(new SocketsHttpHandler
+        return new HttpClient(new SocketsHttpHandler
         {
             AllowAutoRedirect = false,
             PooledConnectionLifetime = TimeSpan.FromMinutes(5)
@@ -81,7 +81,6 @@ public sealed class UpdateUrlPolicy
             // cancellation token.
             Timeout = System.Threading.Timeout.InfiniteTimeSpan
         };
-        return client;
     }
 
     /// <summary>
@@ -298,8 +297,6 @@ public sealed class UpdateUrlPolicy
     /// are.
     /// </summary>
     private static bool IsRedirectStatus(System.Net.HttpStatusCode code)
-        => code is System.Net.HttpStatusCode.Moved ||
-                    code is System.Net.HttpStatusCode.SeeOther ||
-                    code is System.Net.HttpStatusCode.TemporaryRedirect ||
-                    code is System.Net.HttpStatusCode.Redirect or System.Net.HttpStatusCode.PermanentRedirect;
+        => code is HttpStatusCode.Moved or HttpStatusCode.SeeOther or HttpStatusCode.TemporaryRedirect
+            or HttpStatusCode.Redirect or HttpStatusCode.PermanentRedirect;
 }
